@@ -39,7 +39,7 @@ namespace Syncfusion.Install.Utils
 
             LoadRegistryKey(frameWork);
 
-            Console.WriteLine("Configuration complete. Press any key to exit...");
+            Console.WriteLine(Environment.ExitCode == 0 ? "Configuration complete. Press any key to exit..." : "Press any key to exit...");
             Console.ReadLine();
         }
         public static void LoadRegistryKey(string framework)
@@ -56,19 +56,22 @@ namespace Syncfusion.Install.Utils
                 if (net_key != null)
                 {
 
-                    // CreateSubKey opens the subkey if it already exists, so running the tool
-                    // again overwrites the default value instead of failing.
-                    net_key = net_key.CreateSubKey("Syncfusion Essential Studio " + framework);
-
+                    // When no install was found, nothing is written or deleted.
                     if (es_location == "")
                     {
                         Console.WriteLine("Registry key for Essential Studio {0} not found.", es_version);
+                        return;
                     }
 
-                    // The unnamed default value holds the folder path. When no install was found,
-                    // es_location is empty and this writes the relative path
-                    // "\Assemblies\<framework>".
+                    // CreateSubKey opens the subkey if it already exists, so running the tool
+                    // again overwrites the default value instead of failing.
+                    RegistryKey root_key = net_key;
+                    net_key = root_key.CreateSubKey("Syncfusion Essential Studio " + framework);
+                    root_key.Close();
+
+                    // The unnamed default value holds the folder path.
                     net_key.SetValue("", es_location + "\\Assemblies\\" + framework, RegistryValueKind.String);
+                    net_key.Close();
 
                     /* Bug 871144 - Remove assemblies folder entry in registry when required installing.*/
                     if (framework == "3.5")
@@ -86,7 +89,7 @@ namespace Syncfusion.Install.Utils
                             // Only one framework entry is kept. Installing 3.5 removes the 2.0
                             // entry, and installing 2.0 removes the 3.5 entry. Any other framework
                             // string deletes nothing.
-                            net_key.DeleteSubKeyTree("Syncfusion Essential Studio 2.0");
+                            net_key.DeleteSubKeyTree("Syncfusion Essential Studio 2.0", false);
                         }
                     }
 
@@ -99,7 +102,7 @@ namespace Syncfusion.Install.Utils
                         }
                         if (net_key != null)
                         {
-                            net_key.DeleteSubKeyTree("Syncfusion Essential Studio 3.5");
+                            net_key.DeleteSubKeyTree("Syncfusion Essential Studio 3.5", false);
                         }
                     }
                 }
@@ -108,9 +111,17 @@ namespace Syncfusion.Install.Utils
                     return;
                 }
             }
-            catch(Exception)
+            catch(Exception ex)
             {
-
+                Console.WriteLine("Registry update failed: {0}", ex.Message);
+                Environment.ExitCode = 1;
+            }
+            finally
+            {
+                if (net_key != null)
+                {
+                    net_key.Close();
+                }
             }
         }
 
@@ -131,6 +142,7 @@ namespace Syncfusion.Install.Utils
             if (distro_root_key != null)
             {
                 Object val = distro_root_key.GetValue("");
+                distro_root_key.Close();
                 if (val != null)
                 {
                     return val.ToString();

@@ -83,38 +83,41 @@ public class ProgramTests : IDisposable
     }
 
     [Fact]
-    public void MissingInstallRegistersRelativePath()
+    public void MissingInstallRegistersNothing()
     {
         Make(Registry.LocalMachine, Afe);
         Assert.Contains("13.1 not found.", Run("13.1", "2.0"));
-        Assert.Equal(new[] { "\\Assemblies\\2.0" }, Entries(Afe));
+        Assert.Empty(Entries(Afe));
     }
 
     [Fact]
     public void KeepsOneFrameworkEntry()
     {
         Make(Registry.LocalMachine, Afe);
+        Make(Registry.LocalMachine, VersionKey + "13.1", "C:");
         Run("13.1", "2.0");
         Run("13.1", "3.5");
-        Assert.Equal(new[] { "\\Assemblies\\3.5" }, Entries(Afe));
+        Assert.Equal(new[] { "C:\\Assemblies\\3.5" }, Entries(Afe));
         Run("13.1", "2.0");
-        Assert.Equal(new[] { "\\Assemblies\\2.0" }, Entries(Afe));
+        Assert.Equal(new[] { "C:\\Assemblies\\2.0" }, Entries(Afe));
         Run("13.1", "4.0");
-        Assert.Equal(new[] { "\\Assemblies\\2.0", "\\Assemblies\\4.0" }, Entries(Afe));
+        Assert.Equal(new[] { "C:\\Assemblies\\2.0", "C:\\Assemblies\\4.0" }, Entries(Afe));
     }
 
     [Fact]
     public void FallsBackToWow6432Node()
     {
         Make(Registry.LocalMachine, Afe64);
+        Make(Registry.LocalMachine, VersionKey + "13.1", "C:");
         Run("13.1", "3.5");
-        Assert.Equal(new[] { "\\Assemblies\\3.5" }, Entries(Afe64));
+        Assert.Equal(new[] { "C:\\Assemblies\\3.5" }, Entries(Afe64));
         Assert.Null(Entries(Afe));
     }
 
     [Fact]
     public void WithoutNet20NothingIsCreated()
     {
+        Make(Registry.LocalMachine, VersionKey + "13.1", "C:");
         Run("13.1", "3.5");
         Assert.Null(Entries(Afe));
         Assert.Null(Entries(Afe64));
